@@ -26,7 +26,7 @@ public class ApiClient
             PooledConnectionIdleTimeout = System.TimeSpan.FromSeconds(15),
         })
         { Timeout = System.TimeSpan.FromSeconds(20) };
-        _baseUrl = DefaultBaseUrl;
+        _baseUrl = baseUrl ?? DefaultBaseUrl;
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("GALTAREX-Windows/" + AppInfo.Version);
     }
 
