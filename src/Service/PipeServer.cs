@@ -79,7 +79,7 @@ public sealed class PipeServer
 
         // With the flag set, creation throws if another process already holds the name, which
         // sends RunAsync into its retry path.
-        var options = PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstanceOnly : 0);
+        var options = PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstance : 0);
         // MaxAllowedServerInstances lets one instance per in-flight client exist at the same time.
         return NamedPipeServerStreamAcl.Create("galtarex-service", PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, options,
