@@ -19,14 +19,24 @@ public sealed class TestServiceHost : IAsyncDisposable
 
     public TestServiceHost(TunnelController tunnel) => _loop = Task.Run(() => ServeAsync(tunnel, _stop.Token));
 
+    /// <summary>As PipeServer does, the next pipe instance opens while the last client is answered.</summary>
     private static async Task ServeAsync(TunnelController tunnel, CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
-            await using var pipe = new NamedPipeServerStream(ServiceClient.PipeName, PipeDirection.InOut, 1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try { await pipe.WaitForConnectionAsync(ct); } catch (OperationCanceledException) { return; }
-            var req = JsonSerializer.Deserialize<IpcRequest>(await new StreamReader(pipe).ReadLineAsync(ct) ?? "null", Ipc.Json)!;
+            var pipe = new NamedPipeServerStream(ServiceClient.PipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            try { await pipe.WaitForConnectionAsync(ct); }
+            catch (OperationCanceledException) { await pipe.DisposeAsync(); return; }
+            _ = Task.Run(() => AnswerAsync(tunnel, pipe));
+        }
+    }
+
+    private static async Task AnswerAsync(TunnelController tunnel, NamedPipeServerStream pipe)
+    {
+        await using (pipe)
+        {
+            var req = JsonSerializer.Deserialize<IpcRequest>(await new StreamReader(pipe).ReadLineAsync() ?? "null", Ipc.Json)!;
             IpcResponse res;
             try
             {
@@ -36,9 +46,9 @@ public sealed class TestServiceHost : IAsyncDisposable
                 res = new IpcResponse { Ok = true, Status = tunnel.Status, Log = req.Cmd == "log" ? ServiceLog.Tail(200) : null };
             }
             catch (Exception ex) { res = new IpcResponse { Ok = false, Error = ex.Message, Status = tunnel.Status }; }
-            await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(res, Ipc.Json), ct);
+            await pipe.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(res, Ipc.Json));
             pipe.WriteByte((byte)'\n');
-            await pipe.FlushAsync(ct);
+            await pipe.FlushAsync();
         }
     }
 
