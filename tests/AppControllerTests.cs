@@ -90,11 +90,16 @@ public class AppControllerTests(ApiStubFixture api) : IClassFixture<ApiStubFixtu
     }
 
     [Fact]
-    public async Task WithoutTheServiceThePollShowsItNotRunning()
+    public async Task WithoutTheServiceThePollShowsItNotRunningAndConnectFailsBackToDisconnected()
     {
         var app = Fresh();
+        await app.LoginAsync("1006");
+        ApiStubFixture.SetPaid("1006");
+        await app.RefreshAccountAsync();
         await app.InitAsync();
         await Until(() => !State(app).GetProperty("serviceOk").GetBoolean());
+        await Assert.ThrowsAsync<ServiceUnavailableException>(app.ConnectAsync);
+        Assert.Equal("disconnected", app.Connection.Status);
         var text = await app.DiagnosticsAsync();
         Assert.Contains("service: not running", text);
         Assert.Contains("service log unavailable", text);

@@ -359,9 +359,9 @@ public sealed class AppController
         }
         catch (ServiceUnavailableException)
         {
-            // Only the first failure resets the connection and notifies; other errors leave state
-            // as is.
-            if (_serviceOk) { _serviceOk = false; _conn = new ConnectionState(); Changed?.Invoke(); }
+            // The first failure, or one that finds a state other than disconnected, resets the
+            // connection and notifies; other errors leave state as is.
+            if (_serviceOk || _conn.Status != "disconnected") { _serviceOk = false; _conn = new ConnectionState(); Changed?.Invoke(); }
         }
         catch { }
     }

@@ -54,9 +54,11 @@ public sealed class PipeServer
                 continue;
             }
 
-            // On shutdown the unconnected instance is disposed and the loop exits.
+            // On shutdown the unconnected instance is disposed and the loop exits; a client that
+            // left before the wait ended costs only its instance.
             try { await pipe.WaitForConnectionAsync(ct); }
             catch (OperationCanceledException) { await pipe.DisposeAsync(); break; }
+            catch (IOException) { await pipe.DisposeAsync(); continue; }
             // Not awaited, so the loop opens the next instance at once. The handler owns the pipe
             // and disposes it.
             _ = Task.Run(() => HandleAsync(pipe));
