@@ -65,9 +65,9 @@ public static partial class WgConfig
         bool sawIface = false;
 
         // A Windows line ending leaves '\r' on each line, and the Trim below removes it.
-        foreach (string line0 in raw.Split('\n'))
+        foreach (string rawLine in raw.Split('\n'))
         {
-            string line = line0;
+            string line = rawLine;
             // Everything from the first '#' onward is discarded as a comment before the line is
             // examined.
             int hash = line.IndexOf('#');
